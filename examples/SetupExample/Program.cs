@@ -2,7 +2,6 @@ using Belveza.Management.ELO.Setup;
 using Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup;
 using System;
 using System.IO;
-using System.Threading;
 
 namespace Belveza.Examples
 {
@@ -34,9 +33,9 @@ namespace Belveza.Examples
             string configFile = modifier.SaveToConfig();
             Console.WriteLine("saved: " + configFile);
 
-            new ServerSetupRunner(Path.Combine("stubs", "server-setup"), configFile, "setup-password").Run();
-            // Run does not wait for the setup; give it a moment to print before this process ends.
-            Thread.Sleep(1000);
+            ServerSetupRunner runner = new ServerSetupRunner(Path.Combine("stubs", "server-setup"), configFile, "setup-password");
+            runner.Wait = true;
+            runner.Run();
         }
     }
 }

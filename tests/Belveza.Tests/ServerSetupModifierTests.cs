@@ -99,6 +99,18 @@ namespace Belveza.Tests
         }
 
         [Fact]
+        public void ModifyWithoutPortOffsetKeepsDeploymentStatusUrl()
+        {
+            JObject jObj = LoadBasicTemplate();
+            ServerSetupModifier modifier = CreateModifier(jObj);
+            modifier.PortOffset = null;
+
+            modifier.Modify();
+
+            Assert.Equal("http://localhost:9090/ix-Archive/ix?cmd=status", (string)jObj.SelectToken("deploymentInfo.deploymentList[0].statusUrl"));
+        }
+
+        [Fact]
         public void SaveToConfigWritesFileThatLoadsBack()
         {
             ServerSetupModifier modifier = CreateModifier(LoadBasicTemplate());
@@ -130,7 +142,6 @@ namespace Belveza.Tests
                 admin["certificate"] = Certificate("CN=oldhost", ca.ExportCertificatePem());
                 admin["privateCertificate"] = Certificate("CN=admin", ca.ExportCertificatePem());
                 string adminCertificate = admin["privateCertificate"].ToString();
-                Directory.CreateDirectory("c:\\temp");
 
                 ServerSetupModifier modifier = CreateModifier(jObj);
                 modifier.UseSSL = true;
@@ -146,6 +157,7 @@ namespace Belveza.Tests
                     DotNetUtilities.FromX509Certificate(device).Verify(DotNetUtilities.GetRsaPublicKey(caKey));
                 }
                 Assert.Equal(adminCertificate, admin["privateCertificate"].ToString());
+                Assert.False(File.Exists(Path.Combine("c:\\temp", "key.pem")));
             }
         }
 

@@ -80,6 +80,8 @@ namespace Belveza.Management.ELO.Setup
 
             if (driverElement == null) missingParts.Add("dbdriver");
             if (jdbcUrlElement == null) missingParts.Add("jdbcurl");
+            if (dbUserElement == null) missingParts.Add("dbuser");
+            if (dbPwdElement == null) missingParts.Add("dbpwd");
 
             if (missingParts.Count > 0) throw new Exception("Following configuration parts are missing: " + string.Join(", ", missingParts.ToArray()));
 

@@ -42,8 +42,11 @@ namespace Belveza.Management.ELO.Setup
 					psi.Environment.Add("ELO_SETUP_PASSWORD", m_setupPassword);
 				}
 				if (!string.IsNullOrEmpty(m_configFile)) psi.Arguments = "-f \"" + m_configFile + "\"";
-				// The process handle is not awaited, so the Wait setting has no effect here.
-				System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
+				// With Wait set, Run returns only when the setup has finished.
+				using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+				{
+					if (m_wait) p.WaitForExit();
+				}
 			}
 		}
 	}

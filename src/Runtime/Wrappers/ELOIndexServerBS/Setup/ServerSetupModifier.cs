@@ -474,12 +474,14 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                         ProcessDatabaseObj(dbObj);
                     }
                 }
+                string tempDir = null;
                 if (rootCaObj != null)
                 {
-                    // The root CA PEM data is combined into a PFX in a fixed temporary folder,
-                    // which must already exist. The authority loads that PFX with the same
-                    // password that ProcessCertificate later uses to open the issued certificates.
-                    string tempDir = "c:\\temp";
+                    // The root CA PEM data is combined into a PFX in a new private temporary
+                    // folder, which is deleted at the end of Modify. The authority loads that PFX
+                    // with the same password that ProcessCertificate later uses to open the issued
+                    // certificates.
+                    tempDir = Directory.CreateTempSubdirectory().FullName;
                     Dictionary<string, string> keyCertReplace = new Dictionary<string, string>();
                     Dictionary<string, string> keyNameToContantTextMap = new Dictionary<string, string>();
                     keyCertReplace["cert.pem"] = "certificateContents";
@@ -620,7 +622,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                         JObject baseFolderObj = appServerDataObj["baseFolder"] as JObject;
 
                         string nameVal = Convert.ToString(nameObj["value"]);
-                        JToken baseFolderVal = baseFolderObj["value"];
+                        JToken baseFolderVal = baseFolderObj?["value"];
                         JObject typeObj = appServerDataObj["type"] as JObject;
                         string typeVal = Convert.ToString(typeObj["value"]);
                         JObject adminUser = appServerDataObj["admin"] as JObject;
@@ -696,8 +698,8 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                                     statusUrlObj["value"] = statusUrlVal;
                                     // These maps are keyed by app server index and filled only
                                     // when a status URL was rewritten. The deployment step looks
-                                    // up its indexAppServer here, so it expects an entry for that
-                                    // index.
+                                    // up its indexAppServer here and leaves its status URL as it
+                                    // is when there is no entry for that index.
                                     if (httpPort.HasValue)
                                     {
                                         string eloServiceUrlCand = "http://" + hostName + ":" + httpPort.ToString();
@@ -776,7 +778,8 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                             string displayName = null;
 
                             // indexArchive and indexAppServer are optional. Without
-                            // indexAppServer, the status URL is left unchanged.
+                            // indexAppServer, or without an HTTP URL for that app server, the
+                            // status URL is left unchanged.
                             int? indexArchive = deployItemObj.ContainsKey("indexArchive") ? Convert.ToInt32(deployItemObj["indexArchive"]) : (int?) null;
                             int? indexAppServer = deployItemObj.ContainsKey("indexAppServer") ? Convert.ToInt32(deployItemObj["indexAppServer"]) : (int?)null;
                             if (webAppObj != null)
@@ -784,7 +787,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                                 JObject webAppName = webAppObj["name"] as JObject;
                                 displayName = Convert.ToString(webAppName["value"]);
                             }
-                            if (indexAppServer.HasValue && !string.IsNullOrEmpty(displayName))
+                            if (indexAppServer.HasValue && appServerToHttpUrl.ContainsKey(indexAppServer.Value) && !string.IsNullOrEmpty(displayName))
                             {
                                 string statusUrl = Convert.ToString(deployItemObj["statusUrl"]);
                                 if (!string.IsNullOrEmpty(statusUrl))
@@ -810,7 +813,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                                     deployItemObj["statusUrl"] = appLocationPrefix;
                                 }
                             }
-                            JObject webAppVersion = webAppObj["version"] as JObject;
+                            JObject webAppVersion = webAppObj?["version"] as JObject;
                             if (webAppVersion != null)
                             {
                                 if (webAppVersion.ContainsKey("value"))
@@ -824,6 +827,8 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
 
                     }
                 }
+                // The root CA files and the issued certificates go with their folder.
+                if (tempDir != null) Directory.Delete(tempDir, true);
             }
 
         }

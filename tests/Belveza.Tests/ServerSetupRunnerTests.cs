@@ -23,7 +23,7 @@ namespace Belveza.Tests
 
             string output = Path.Combine(m_dir, "args.txt");
             string setup = Path.Combine(m_dir, "setup.bat");
-            File.WriteAllText(setup, "#!/bin/sh\nsleep 1\necho \"$*|$ELO_SETUP_PASSWORD\" > \"" + output + ".tmp\"\nmv \"" + output + ".tmp\" \"" + output + "\"\n");
+            File.WriteAllText(setup, "#!/bin/sh\nsleep 1\necho \"$*|$ELO_SETUP_PASSWORD\" > \"" + output + "\"\n");
             File.SetUnixFileMode(setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             string configFile = Path.Combine(m_dir, "my setup.conf");
 

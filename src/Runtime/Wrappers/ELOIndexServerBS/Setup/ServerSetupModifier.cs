@@ -54,8 +54,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                 if (File.Exists(fileName))
                 {
                     string text = File.ReadAllText(fileName, Encoding.UTF8);
-                    JObject obj = JObject.Parse(text);
-                    m_jObject = obj;
+                    m_jObject = JObject.Parse(text);
                 }
             }
             m_installationId = Environment.MachineName;
@@ -249,7 +248,6 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                             {
                                 JToken validUntilVal = validUntilObj["value"];
                                 string nameVal = Convert.ToString(nameObj["value"]);
-                                string certificatePath = certificateObj.Path;
                                 string certificateVal = Convert.ToString(certificateContentObj["value"]);
 
                                 //do not create an admin certificate - those are in manual setup and potential adaptions by the customer must be kept !
@@ -330,7 +328,6 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                                             // chain entries stay as they are.
                                             if (autoGenerateCerts == false)
                                             {
-                                                string chainPath = chainArray.Path;
                                                 X509Chain chain = new X509Chain();
                                                 X509Certificate2 trustCert = CertificateTools.OpenPFX(certificatePfx, m_certAuthPassword);
                                                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
@@ -588,7 +585,6 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                     for (int i = 0; i < appServerList.Count; i++)
                     {
                         JObject appServerDataObj = appServerList[i] as JObject;
-                        JObject serviceUserObj = appServerDataObj["serviceUser"] as JObject;
                         JObject statusUrlObj = appServerDataObj["statusUrl"] as JObject;
                         JObject useSSLObj = appServerDataObj["useSSL"] as JObject;
                         JObject dataFolderObj = appServerDataObj["dataFolder"] as JObject;
@@ -622,7 +618,6 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                         JObject baseFolderObj = appServerDataObj["baseFolder"] as JObject;
 
                         string nameVal = Convert.ToString(nameObj["value"]);
-                        JToken baseFolderVal = baseFolderObj?["value"];
                         JObject typeObj = appServerDataObj["type"] as JObject;
                         string typeVal = Convert.ToString(typeObj["value"]);
                         JObject adminUser = appServerDataObj["admin"] as JObject;

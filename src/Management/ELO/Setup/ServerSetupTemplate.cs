@@ -36,7 +36,7 @@ namespace Belveza.Management.ELO.Setup
 
 		public JObject GetJsonObject()
 		{
-			JObject jsonObj = null; ;
+			JObject jsonObj = null;
 
 			if (!string.IsNullOrEmpty(m_resName))
 			{

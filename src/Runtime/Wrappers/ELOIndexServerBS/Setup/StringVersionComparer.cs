@@ -42,7 +42,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                 }
             }
 
-            ordered.Sort(new StringVersionComparer() as IComparer<string>);
+            ordered.Sort(new StringVersionComparer());
 
             // With no versions the result is null rather than an exception.
             if (ordered.Count > 0)

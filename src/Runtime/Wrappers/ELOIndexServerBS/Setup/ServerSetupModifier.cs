@@ -480,7 +480,7 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                     // certificates.
                     tempDir = Directory.CreateTempSubdirectory().FullName;
                     Dictionary<string, string> keyCertReplace = new Dictionary<string, string>();
-                    Dictionary<string, string> keyNameToContantTextMap = new Dictionary<string, string>();
+                    Dictionary<string, string> keyNameToContentTextMap = new Dictionary<string, string>();
                     keyCertReplace["cert.pem"] = "certificateContents";
                     keyCertReplace["key.pem"] = "privateKey";
                     foreach (var kv in keyCertReplace)
@@ -491,18 +491,18 @@ namespace Belveza.Runtime.Wrappers.ELOIndexServerBS.Setup
                             string contents = Convert.ToString(rootCaKv["value"]);
                             if (!string.IsNullOrEmpty(contents))
                             {
-                                keyNameToContantTextMap[kv.Key] = contents;
+                                keyNameToContentTextMap[kv.Key] = contents;
                             }
                         }
                     }
                     string targetCaPfx = Path.Combine(tempDir, "ca.pfx");
                     // The PEM texts are passed in the dictionary's enumeration order. Empty or
                     // missing entries are left out.
-                    CertificateTools.BuildPFXFromPEM(keyNameToContantTextMap.Values.ToArray(), targetCaPfx, null, m_certAuthPassword);
+                    CertificateTools.BuildPFXFromPEM(keyNameToContentTextMap.Values.ToArray(), targetCaPfx, null, m_certAuthPassword);
                     m_certAuth = new CACertificateAuthority(targetCaPfx, null, m_certAuthPassword);
 
                     m_certAuth.Init(null, false);
-                    foreach (var kv in keyNameToContantTextMap)
+                    foreach (var kv in keyNameToContentTextMap)
                     {
                         string newTempPath = System.IO.Path.Combine(tempDir, kv.Key);
                         System.IO.File.WriteAllText(newTempPath, kv.Value, Encoding.Default);
